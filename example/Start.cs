@@ -1,6 +1,4 @@
-// The start: does the engine's part. It builds the game's scene in code, as Unity would load it, registers it as
-// build index 0, and plays it from commands typed one a line: move X Y, tilt X Y Z, attitude X Y Z, calibrate,
-// wait S, restart.
+// The start: in the engine's place, it builds the game's scene in code as build index 0 and plays it from typed commands.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -42,7 +40,7 @@ public static class Start
                             Report();
                     }
                     break;
-                default: Console.WriteLine("unknown command: " + line); break;
+                default: throw new FormatException();
             }
         }
         catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
@@ -53,10 +51,9 @@ public static class Start
 
     static void Report()
     {
-        var game = UsefulRefereces.instance.gamemanager;
-        var player = UsefulRefereces.instance.player;
+        var (game, player) = (UsefulRefereces.instance.gamemanager, UsefulRefereces.instance.player);
         var movement = player.GetComponent<PlayerMovementTunnel>().enabled ? "tunnel" : "slope";
-        Console.WriteLine(FormattableString.Invariant($"t={Time.time:0} score={game.scoreText.text} {game.speedLabel.text} fps={game.fpsText.text} player={player.transform.position} {movement} floors={game.floors.Count} end={game.endScreen.state ?? "-"}"));
+        Console.WriteLine($"t={Time.time:0} score={game.scoreText.text} {game.speedLabel.text} fps={game.fpsText.text} player={player.transform.position} {movement} floors={game.floors.Count} end={game.endScreen.state ?? "-"}");
     }
 
     // The scene, as the Unity scene holds it; prefabs sleep under an inactive holder.
@@ -85,28 +82,19 @@ public static class Start
         Box(sheep, 1, -10, 4, 10, 20, true);
 
         var behindSheep = Part("BehindSheep", prefabs);
-        var line = Part("Line", prefabs);
-        Add<WanringSign>(line);
-        Add<BehindSheep>(behindSheep, b => b.line = line);
+        Add<BehindSheep>(behindSheep, b => b.line = Add<WanringSign>(Part("Line", prefabs)).gameObject);
         Add<Animator>(behindSheep);
         Add<Rigidbody>(behindSheep).isKinematic = true;
         Box(behindSheep, 1, 0, 2, 2, 8, true);
 
-        var branches = new[] { -5, 5 }.Select(z =>
-        {
-            var branch = Part("Branch", prefabs);
-            Add<Branch>(branch);
-            Box(branch, 0, z, 10, 2, 20, false);
-            return branch;
-        }).ToArray();
+        var branches = new[] { -5, 5 }.Select(z => Box(Add<Branch>(Part("Branch", prefabs)).gameObject, 0, z, 10, 2, 20, false)).ToArray();
 
         var floor = Part("GrassFloor", prefabs);
         var stage = Add<Stage>(floor);
         Set(Add<GrassStage>(floor), "obstacles", new[] { tree, sheep });
         Box(floor, -1, 0, 60, 2, 500, false);
-        stage.nextTrigger = Part("NextTrigger", floor, 0, 5, -100);
+        stage.nextTrigger = Box(Part("NextTrigger", floor, 0, 5, -100), 0, 0, 60, 20, 2, true);
         Add<FloorTrigger>(stage.nextTrigger);
-        Box(stage.nextTrigger, 0, 0, 60, 20, 2, true);
         foreach (var x in new[] { -40, 40 })
         {
             var side = Part("GrassSide", floor, x);
@@ -114,14 +102,8 @@ public static class Start
             Add<GrassSide>(side, s => (s.trees, s.treeDensity) = (new[] { tree }, 2));
         }
         foreach (var x in new[] { -20, 0, 20 })
-        {
-            var grass = Part("Grass", floor, x);
-            Add<Renderer>(grass);
-            Add<Grass>(grass);
-        }
-        var spawner = Part("SheepSpawner", floor, 0, 5.5f, 50);
-        Add<AdditiionalSheepSpawner>(spawner, a => a.sheep = behindSheep);
-        Box(spawner, 0, 0, 20, 10, 2, true);
+            Add<Grass>(Add<Renderer>(Part("Grass", floor, x)).gameObject);
+        Add<AdditiionalSheepSpawner>(Box(Part("SheepSpawner", floor, 0, 5.5f, 50), 0, 0, 20, 10, 2, true), a => a.sheep = behindSheep);
 
         var tunnel = Part("Tunnel", prefabs);
         Add<GiantTree>(tunnel, g => g.branches = branches);
@@ -183,8 +165,8 @@ public static class Start
         return component;
     }
 
-    static void Box(GameObject target, float centerY, float centerZ, float width, float height, float length, bool trigger) =>
-        Add<BoxCollider>(target, b => (b.center, b.size, b.isTrigger) = (new Vector3(0, centerY, centerZ), new Vector3(width, height, length), trigger));
+    static GameObject Box(GameObject target, float centerY, float centerZ, float width, float height, float length, bool trigger) =>
+        Add<BoxCollider>(target, b => (b.center, b.size, b.isTrigger) = (new Vector3(0, centerY, centerZ), new Vector3(width, height, length), trigger)).gameObject;
 
     // Sets a script's serialized private field, as the scene does.
     static void Set(object target, string field, object value) =>

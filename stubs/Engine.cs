@@ -1,5 +1,4 @@
-// A stand-in for the Unity engine: objects, components, the transform hierarchy, their life cycle and the frame loop
-// that the host (example/) drives, as far as the game's scripts call them.
+// A stand-in for the Unity engine: objects, components, their life cycle and the frame loop that the host drives.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,11 +10,9 @@ namespace UnityEngine;
 
 public class SerializeField : Attribute { }
 
-public class WaitForSeconds
+public class WaitForSeconds(float seconds)
 {
-    internal readonly float seconds;
-
-    public WaitForSeconds(float seconds) { this.seconds = seconds; }
+    internal readonly float seconds = seconds;
 }
 
 public static class Time
@@ -87,6 +84,8 @@ public class Object
         return value;
     }
 
+    public static T[] FindObjectsOfType<T>() => Host.objects.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).ToArray();
+
     public static void Destroy(Object obj, float t = 0) => Host.Schedule(t, null, () => (obj as GameObject)?.Kill());
 }
 
@@ -157,21 +156,20 @@ public class Component : Object
 
 public class Transform : Component
 {
-    [SerializeField] Vector3 local;
+    public Vector3 localPosition;
     [SerializeField] Quaternion localRotation = Quaternion.identity;
     public Vector3 localScale = new Vector3(1, 1, 1);
     Transform up;
     internal readonly List<Transform> children = new();
 
-    public Vector3 localPosition { get => local; set => local = value; }
     internal Vector3 lossyScale => up == null ? localScale : Vector3.Of(up.lossyScale.Num * localScale.Num);
     public Vector3 forward => rotation * Vector3.forward;
     public void Rotate(Vector3 axis, float angle) => localRotation *= Quaternion.AngleAxis(angle, axis);
 
     public Vector3 position
     {
-        get => up == null ? local : up.position + up.rotation * Vector3.Of(up.lossyScale.Num * local.Num);
-        set => local = up == null ? value : Vector3.Of((up.rotation.inverse * (value - up.position)).Num / up.lossyScale.Num);
+        get => up == null ? localPosition : up.position + up.rotation * Vector3.Of(up.lossyScale.Num * localPosition.Num);
+        set => localPosition = up == null ? value : Vector3.Of((up.rotation.inverse * (value - up.position)).Num / up.lossyScale.Num);
     }
 
     public Quaternion rotation
@@ -256,7 +254,7 @@ public class MonoBehaviour : Behaviour
     }
 }
 
-// What the host program does in Unity's place: builds scenes with the builder registered for their index and runs frames.
+// The host's side: a scene builder for each build index, and the frames.
 public static class Host
 {
     public static readonly Dictionary<int, Action> scenes = new();
@@ -278,8 +276,7 @@ public static class Host
 
     internal static void Load(int index)
     {
-        foreach (var o in objects)
-            o.dead = true;
+        objects.ForEach(o => o.dead = true);
         objects.Clear();
         timers.Clear();
         loading = true;

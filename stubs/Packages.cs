@@ -1,5 +1,4 @@
-// A stand-in for Unity's packages: scene loading, the input system's PlayerInput and TextMesh Pro's UI text,
-// as far as the game's scripts call them.
+// A stand-in for Unity's packages: scene loading, the input system and TextMesh Pro's UI text.
 using System;
 using System.Collections.Generic;
 
@@ -36,7 +35,7 @@ namespace UnityEngine.InputSystem
             readonly object value;
 
             public CallbackContext(object value) { this.value = value; }
-            public T ReadValue<T>() where T : struct => (T)value;
+            public T ReadValue<T>() => (T)value;
         }
     }
 }

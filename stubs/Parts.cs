@@ -1,5 +1,4 @@
-// A stand-in for the Unity engine: plain physics, animation, materials and meshes, and the device's accelerometer and
-// gyro, as far as the game's scripts call them.
+// A stand-in for the Unity engine: plain physics, animation, materials, meshes and the device.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,9 +42,8 @@ public class Collider : Component
                 if (body == null && box.GetComponent<Rigidbody>() == null)
                     continue;
                 var t = box.transform;
-                var half = Vector3.Of(box.size.Num * t.lossyScale.Num / 2);
-                var inside = t.rotation.inverse * (sphere.transform.position + sphere.center - t.position) - Vector3.Of(box.center.Num * t.lossyScale.Num);
-                var outward = inside - Vector3.Of(N.Vector3.Clamp(inside.Num, -half.Num, half.Num));
+                var inside = t.rotation.inverse * (sphere.transform.position + sphere.center - t.position) - box.center;
+                var outward = inside - Vector3.Of(N.Vector3.Clamp(inside.Num, -box.size.Num / 2, box.size.Num / 2));
                 var distance = outward.magnitude;
                 if (distance >= sphere.radius)
                     continue;
