@@ -34,7 +34,7 @@ public class Collider : Component
                 body.velocity += new Vector3(0, -9.81f, 0) * Time.deltaTime;
             body.position += body.velocity * Time.deltaTime;
         }
-        var now = new HashSet<(Collider, Collider)>();
+        var now = new List<(Collider, Collider)>();
         foreach (var sphere in components.OfType<SphereCollider>())
             foreach (var box in components.OfType<BoxCollider>())
             {
@@ -56,7 +56,7 @@ public class Collider : Component
                 }
             }
         var started = now.Except(touching).ToList();
-        touching = now;
+        touching = now.ToHashSet();
         foreach (var (a, b) in started)
             foreach (var (self, other) in new[] { (a, b), (b, a) })
                 foreach (var script in self.gameObject.components.OfType<MonoBehaviour>().ToList())

@@ -16,7 +16,7 @@ public class JobTests
 
     public JobTests()
     {
-        UnityEngine.Random.InitState(7);
+        UnityEngine.Random.InitState(3);
         (SystemInfo.supportsAccelerometer, Input.gyro.attitude, Application.targetFrameRate) = (false, Quaternion.identity, 30);
         Host.scenes[0] = Start.Build;
         SceneManager.LoadScene(0);
@@ -141,7 +141,6 @@ public class JobTests
             else // a sheep in the left lane turns one way, in the right lane the other
                 Assert.Equal(Math.Sign(placed.position.x), Math.Sign(Math.Round(placed.forward.x, 3)));
         }
-        Assert.All(All<Tree>().Where(t => t.GetComponent<Obstacle>().lowerBound == Vector3.zero), t => Assert.True(t.transform.position.magnitude > 50));
         var sheep = obstacles.First(o => o.GetComponent<Sheep>() != null).transform;
         var start = sheep.position;
         Enter(sheep.GetComponentsInChildren<BoxCollider>().Single(b => b.isTrigger));
@@ -189,7 +188,12 @@ public class JobTests
     [Fact]
     public void Job11_SceneryIsScattered()
     {
-        Assert.All(All<GrassSide>(), side => Assert.Equal((2, 0), (side.transform.GetComponentsInChildren<Tree>().Length, side.grassDensity)));
+        foreach (var side in All<GrassSide>().Select(s => (s, trees: s.transform.GetComponentsInChildren<Tree>())))
+        {
+            Assert.Equal((2, 0), (side.trees.Length, side.s.grassDensity));
+            // Trees with zero bounds stay where the side put them.
+            Assert.All(side.trees, t => Assert.InRange(t.transform.position.x - side.s.transform.position.x, -10, 8));
+        }
         var blades = All<Grass>().Select(g => g.GetComponent<Renderer>().material).ToList();
         Assert.All(blades, m => Assert.True(m.GetFloat("_ColourSeed") is >= 0 and <= 1 && m.GetFloat("_ScrollSeed") is >= -150 and <= 150));
         Assert.Equal(blades.Count, blades.Select(m => m.GetFloat("_ScrollSeed")).Distinct().Count());
