@@ -206,7 +206,6 @@ public class Behaviour : Component
 {
     [SerializeField] bool on = true;
     internal bool awoken, started;
-    static readonly Dictionary<(Type, string), MethodInfo> methods = new();
 
     internal bool live => on && gameObject.activeInHierarchy;
 
@@ -235,9 +234,7 @@ public class Behaviour : Component
 
     internal void Call(string method, params object[] args)
     {
-        var key = (GetType(), method);
-        if (!methods.TryGetValue(key, out var info))
-            methods[key] = info = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        var info = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         info?.Invoke(this, info.GetParameters().Length == 0 ? null : args);
     }
 }
