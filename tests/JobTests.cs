@@ -40,7 +40,6 @@ public class JobTests
     {
         Enter(NextTrigger(0));
         Enter(NextTrigger(1));
-        Host.Run(0.1f);
     }
 
     [Fact]
