@@ -36,9 +36,10 @@ public class Collider : Component
         }
         var now = new List<(Collider, Collider)>();
         foreach (var sphere in components.OfType<SphereCollider>())
+        {
+            var body = sphere.GetComponent<Rigidbody>();
             foreach (var box in components.OfType<BoxCollider>())
             {
-                var body = sphere.GetComponent<Rigidbody>();
                 if (body == null && box.GetComponent<Rigidbody>() == null)
                     continue;
                 var t = box.transform;
@@ -55,6 +56,7 @@ public class Collider : Component
                     body.velocity -= normal * Math.Min(0, N.Vector3.Dot(body.velocity.Num, normal.Num));
                 }
             }
+        }
         var started = now.Except(touching).ToList();
         touching = now.ToHashSet();
         foreach (var (a, b) in started)
