@@ -43,7 +43,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job1_StartsTheRunWithTheFirstFloorAndTheHud()
+    public void StartsTheRunWithTheFirstFloorAndTheHud()
     {
         Do("wait 1");
         var floor = game.floors.Single().transform;
@@ -52,7 +52,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_SteersDownTheSlopeWithTheCameraFollowing()
+    public void SteersDownTheSlopeWithTheCameraFollowing()
     {
         Do("move -1 0", "wait 1");
         Assert.Equal(("Main", true, 10f), (player.GetComponent<PlayerInput>().currentActionMap, body.useGravity, body.velocity.z));
@@ -61,7 +61,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_NextFloorAndSpeedUp()
+    public void NextFloorAndSpeedUp()
     {
         Enter(NextTrigger(0));
         Assert.Equal(game.floors[0].transform.position + new Vector3(0, -250, 433), game.floors[1].transform.position);
@@ -74,7 +74,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_TunnelOnTheThirdFloorWithoutSpeedUp()
+    public void TunnelOnTheThirdFloorWithoutSpeedUp()
     {
         ReachTunnel();
         var tunnel = All<GiantTree>().Single().transform;
@@ -93,7 +93,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_TunnelDescentByStickOnTheTunnelMapOnly()
+    public void TunnelDescentByStickOnTheTunnelMapOnly()
     {
         ReachTunnel();
         Enter(Tagged("TunnelTrigger"));
@@ -110,7 +110,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_TunnelDescentByTiltCalibratedAgainstTheGyro()
+    public void TunnelDescentByTiltCalibratedAgainstTheGyro()
     {
         Do("tilt 0 0.5 0", "attitude 0 90 0");
         ReachTunnel();
@@ -125,7 +125,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job7_ObstaclesInLanesTiltedWithTheFloor()
+    public void ObstaclesInLanesTiltedWithTheFloor()
     {
         var floor = game.floors[0].transform;
         var obstacles = game.floors[0].GetComponent<Stage>().activeObstacles.Select(o => o.GetComponent<Obstacle>()).ToList();
@@ -149,7 +149,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job8_SheepFromBehindWarnsThenRunsShakingTheCamera()
+    public void SheepFromBehindWarnsThenRunsShakingTheCamera()
     {
         Enter(All<AdditiionalSheepSpawner>().Single().GetComponent<BoxCollider>());
         var sheep = All<BehindSheep>().Single().transform;
@@ -164,7 +164,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job9_TouchingATreeSheepOrBranchEndsTheRun()
+    public void TouchingATreeSheepOrBranchEndsTheRun()
     {
         foreach (var crash in new Func<Component>[] { () => All<Tree>()[0], () => All<Sheep>()[0], () => { ReachTunnel(); return All<Branch>()[0]; } })
         {
@@ -175,7 +175,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_RestartStartsAFreshRun()
+    public void RestartStartsAFreshRun()
     {
         Enter(NextTrigger(0));
         var old = player;
@@ -185,7 +185,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_SceneryIsScattered()
+    public void SceneryIsScattered()
     {
         foreach (var side in All<GrassSide>().Select(s => (s, trees: s.transform.GetComponentsInChildren<Tree>())))
         {
